@@ -235,7 +235,7 @@ namespace AutoLoader
 				RSACryptoServiceProvider rsaParamsKey = new RSACryptoServiceProvider(rsaParams);
 				rsaParamsKey.ImportParameters(cert.KeyParams);
 				
-				sSessionCert.PrivateKey = rsaParamsKey;
+				sSessionCert = sSessionCert.CopyWithPrivateKey(rsaParamsKey);
 			}
 			
 			return sSessionCert;

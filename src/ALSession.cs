@@ -275,6 +275,8 @@ namespace AutoLoader
 		
 		public void Stop()
 		{
+			_running = false;
+			
 			if (_bonjourServer != null) {
 				_bonjourServer.StopPublishing ();
 				_bonjourServer = null;
