@@ -74,15 +74,24 @@ namespace AutoLoader
 			}
 			
 			_muxer = new ALStreamMuxer(_securityProvider);
+			_muxer.ALStreamMuxerNewIncomingStreamEvent += new ALStreamMuxer.ALStreamMuxerNewIncomingStreamHandler(connection_ALStreamMuxerNewIncomingStreamEvent);
+			_muxer.ALStreamMuxerStreamClosingEvent += new ALStreamMuxer.ALStreamMuxerStreamClosingHandler(connection_ALStreamMuxerStreamClosingEvent);
+			_muxer.ALStreamMuxerInterruptedEvent += new ALStreamMuxer.ALStreamMuxerInterruptedHandler(connection_ALStreamMuxerInterruptedEvent);
 			if (! _muxer.StartAsMaster(_isServer)) {
 				SMLogging.Log("Muxer did not initialize");
 				_connectionStream.Close();
 				return false;
 			}
 			
-			_muxer.ALStreamMuxerNewIncomingStreamEvent += new ALStreamMuxer.ALStreamMuxerNewIncomingStreamHandler(connection_ALStreamMuxerNewIncomingStreamEvent);
-			_muxer.ALStreamMuxerStreamClosingEvent += new ALStreamMuxer.ALStreamMuxerStreamClosingHandler(connection_ALStreamMuxerStreamClosingEvent);
-			_muxer.ALStreamMuxerInterruptedEvent += new ALStreamMuxer.ALStreamMuxerInterruptedHandler(connection_ALStreamMuxerInterruptedEvent);
+			// A client opens the control stream itself; its first ping must reach the server
+			// before any other stream's data, or the server takes that stream for control.
+			if (! _isServer) {
+				ALStream controlStream = _muxer.NewStreamWithName("Control");
+				_InitializeControlStream(controlStream);
+				while (controlStream.RawBytesWritten == 0 && _controlStream != null) {
+					Thread.Sleep(1);
+				}
+			}
 			
 			return true;
 		}
@@ -90,8 +99,8 @@ namespace AutoLoader
 		void connection_ALStreamMuxerNewIncomingStreamEvent(ALStreamMuxer muxer, ALStream stream) {
 			SMLogging.LogV("ALConnection: new stream: {0}", stream._StreamID);
 			
-			// The first incoming stream always becomes the control stream. A client has no control
-			// stream yet at that point, so it throws instead.
+			// On a server the first incoming stream becomes the control stream. A client opened its
+			// own control stream as it started, so it throws on an incoming stream before that.
 			if (_controlStream == null) {
 				// Expect an incoming control stream, but only as server
 				if (! _isServer) {
@@ -424,6 +433,17 @@ namespace AutoLoader
 				_tickleTimer = null;
 			}
 			
+			// Handlers are detached before the muxer is torn down, so its shutdown can't raise
+			// events back into this connection; it is torn down before the pipes and the stream
+			// close, so no stream's service thread sends a close to the peer.
+			if (_muxer != null) {
+				_muxer.ALStreamMuxerInterruptedEvent -= new ALStreamMuxer.ALStreamMuxerInterruptedHandler(connection_ALStreamMuxerInterruptedEvent);
+				_muxer.ALStreamMuxerNewIncomingStreamEvent -= new ALStreamMuxer.ALStreamMuxerNewIncomingStreamHandler(connection_ALStreamMuxerNewIncomingStreamEvent);
+				_muxer.ALStreamMuxerStreamClosingEvent -= new ALStreamMuxer.ALStreamMuxerStreamClosingHandler(connection_ALStreamMuxerStreamClosingEvent);
+				_muxer._SelfDestruct();
+				_muxer = null;
+			}
+			
 			if (controlStream != null) {
 				controlStream._DownStream.Close();
 				controlStream._UpStream.Close();
@@ -432,16 +452,6 @@ namespace AutoLoader
 			if (_connectionStream != null) {
 				_connectionStream.Close();
 				_connectionStream = null;
-			}
-			
-			// Handlers are detached before the muxer is torn down, so its shutdown can't raise
-			// events back into this connection.
-			if (_muxer != null) {
-				_muxer.ALStreamMuxerInterruptedEvent -= new ALStreamMuxer.ALStreamMuxerInterruptedHandler(connection_ALStreamMuxerInterruptedEvent);
-				_muxer.ALStreamMuxerNewIncomingStreamEvent -= new ALStreamMuxer.ALStreamMuxerNewIncomingStreamHandler(connection_ALStreamMuxerNewIncomingStreamEvent);
-				_muxer.ALStreamMuxerStreamClosingEvent -= new ALStreamMuxer.ALStreamMuxerStreamClosingHandler(connection_ALStreamMuxerStreamClosingEvent);
-				_muxer._SelfDestruct();
-				_muxer = null;
 			}
 		}
 	}

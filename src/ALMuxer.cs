@@ -183,6 +183,9 @@ namespace AutoLoader
                 _downStreamsByID[ (uint)streamID ] = newStream;
             } // lock(_downStreamsByID)
 
+            // Begin servicing the stream
+            _BeginServicingIncomingStream( newStream );
+
             return newStream;
         } // NewStreamWithName
         
@@ -286,10 +289,6 @@ namespace AutoLoader
                 // Debug
                 SMLogging.LogV("^^^ X [{0},{1}] {2} stream closing", header.streamID, streamIsDirect ? "d" : "i", isDownStream ? "outgoing" : "incoming");
                 
-                // Close both I/O streams
-                stream._UpStream.Close();
-                stream._DownStream.Close();
-                
                 // Remove local references
                 lock ( _upStreamsByID )
                 {
@@ -302,6 +301,11 @@ namespace AutoLoader
                     if ( _downStreamsByID.ContainsKey( streamId ) )
                         _downStreamsByID.Remove( streamId );
                 }
+
+                // Close both I/O streams, once the stream is unregistered: its service thread
+                // then sends no close back
+                stream._UpStream.Close();
+                stream._DownStream.Close();
                 stream._AddMuxerOverheadBytes((UInt64)Marshal.SizeOf( header ));
 
             } // if stream is to be closed
@@ -478,6 +482,16 @@ namespace AutoLoader
                 stream._AddRawBytesWritten((UInt64)( headerSize + muxHeader.chunkSize ));
             } // while
 
+            // The down pipe was closed here: tell the peer, unless the peer closed the stream
+            // or the muxer is interrupted
+            bool isDownStream;
+            if ( !_interrupted && _GetStreamWithID( streamID, out isDownStream ) != null )
+            {
+                _underlyingMediumLock.WaitOne();
+                _ServiceDownstream( stream, 0 );
+                _underlyingMediumLock.Set();
+            }
+
             SMLogging.LogV("Service thread for {0} is exiting...", streamID);
         } // _ServiceIncomingStream
         
@@ -633,8 +647,15 @@ namespace AutoLoader
         {
             try
             {
-                // Handle the request header arriving
-                _headerBufferOffset += _securityProvider._Stream().EndRead( result );
+                // Handle the request header arriving; nothing read means the peer has gone
+                int bytesRead = _securityProvider._Stream().EndRead( result );
+                if ( bytesRead <= 0 )
+                {
+                    SMLogging.Log("Underlying medium closed");
+                    _SelfDestruct();
+                    return;
+                }
+                _headerBufferOffset += bytesRead;
                 
                 // Log
                 SMLogging.LogV("did read header (piece?): {0}", _headerBufferOffset);

@@ -151,6 +151,13 @@ namespace AutoLoader
 		{
 			SslStream sslStream = new SslStream(stream, true, ValidateRemoteCertificate);
 			
+			// The client shows the session certificate too. It waits on its own handshake, since the
+			// named authorizationLock is shared with any server-role provider in this process, and
+			// holds no roots out: the certificate request that the workaround shrinks is the server's.
+			
+			if (role == ALSecurityRole.ALSecurityRoleClient)
+				return _InitializeSecurityAsClient(sslStream);
+			
 			// Checks whether the CR workaround is needed
 			
 			_CheckWorkaroundRequired();
@@ -187,6 +194,23 @@ namespace AutoLoader
                 
                 return (true);
             }
+		}
+		
+		private bool _InitializeSecurityAsClient (SslStream sslStream)
+		{
+			try
+			{
+				sslStream.AuthenticateAsClient ("", new X509CertificateCollection (new X509Certificate[] {SessionCertificate()}), SslProtocols.Ssl3, false);
+				currentStream = sslStream;
+			}
+			catch (Exception e)
+			{
+				SMLogging.Log("*** Exception in client handshake:\n\n{0}", e);
+				return false;
+			}
+			
+			SMLogging.Log("Handshaking complete");
+			return _SendAcknowledgement() && _ReceiveAcknowledgement();
 		}
 		
         private bool _SendAcknowledgement()

@@ -227,17 +227,18 @@ namespace AutoLoader
 				_securityProvider.ALSSLProviderShouldAcceptPeerCertificatesEvent += new ALSSLProvider.ALSSLProviderShouldAcceptPeerCertificatesHandler(session_ALSSLProviderShouldAcceptPeerCertificatesEvent);
 				
 				ALConnection connection = new ALConnection(client.GetStream(), _securityProvider, _isServer, remoteHost);
-				// A failed start returns without accepting again, so the session waits with no
-				// further accept pending.
+				// Observed before it starts, so a stream that arrives at once raises its event
+				connection.ALConnectionInterruptedEvent += new ALConnection.ALConnectionInterruptedHandler(session_ALConnectionInterruptedEvent);
+				connection.ALConnectionNewIncomingStreamEvent += new ALConnection.ALConnectionNewIncomingStreamHandler(session_ALConnectionNewIncomingStreamEvent);
+				connection.ALConnectionStreamClosingEvent += new ALConnection.ALConnectionStreamClosingHandler(session_ALConnectionStreamClosingEvent);
+				// A failed start accepts again, so the next peer can connect.
 				if (! connection.StartWithTimeout(_hasEverBeenConnected)) {
 					SMLogging.Log("ALConnection start failed");
+					listener.BeginAcceptTcpClient(new AsyncCallback(ClientAccepted), listener);
 					return;
 				}
 
 				_activeConnection = connection;
-				_activeConnection.ALConnectionInterruptedEvent += new ALConnection.ALConnectionInterruptedHandler(session_ALConnectionInterruptedEvent);
-				_activeConnection.ALConnectionNewIncomingStreamEvent += new ALConnection.ALConnectionNewIncomingStreamHandler(session_ALConnectionNewIncomingStreamEvent);
-				_activeConnection.ALConnectionStreamClosingEvent += new ALConnection.ALConnectionStreamClosingHandler(session_ALConnectionStreamClosingEvent);
 				
 				// Stop accepting connections - just one is enough.
 				_tcpListener.Stop();

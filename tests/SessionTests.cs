@@ -20,6 +20,77 @@ namespace AutoLoader.Tests
 	{
 		const int Timeout = 10000;
 		
+		// A session and its peer, a client ALConnection over TCP on loopback, with every event
+		// of both recorded.
+		class Pair
+		{
+			public ALSession Session;
+			public ALConnection Peer;
+			public Func<bool> Accept = () => true;
+			public byte[] OfferedToSession;
+			public ManualResetEvent Active = new ManualResetEvent(false);
+			public ManualResetEvent SessionInterrupted = new ManualResetEvent(false);
+			public ManualResetEvent PeerInterrupted = new ManualResetEvent(false);
+			public BlockingCollection<ALStream> SessionStreams = new BlockingCollection<ALStream>();
+			public BlockingCollection<ALStream> PeerStreams = new BlockingCollection<ALStream>();
+			public BlockingCollection<ALStream> SessionClosing = new BlockingCollection<ALStream>();
+			public BlockingCollection<ALStream> PeerClosing = new BlockingCollection<ALStream>();
+			
+			public Pair(string type)
+			{
+				Session = new ALSession(type);
+				Session.ALSessionShouldAcceptPeerCertificatesEvent += (s, local, peer) => {
+					// Mono disposes of the peer's certificate once the handshake has checked it
+					OfferedToSession = Assert.Single(peer).GetRawCertData();
+					return Accept();
+				};
+				Session.ALSessionIsActiveEvent += s => Active.Set();
+				Session.ALSessionNewIncomingStreamEvent += (s, stream) => SessionStreams.Add(stream);
+				Session.ALSessionStreamClosingEvent += (s, stream) => SessionClosing.Add(stream);
+				Session.ALSessionInterruptedEvent += s => SessionInterrupted.Set();
+				Assert.True(Session.StartServer());
+			}
+			
+			public bool Connect()
+			{
+				ALSSLProvider security = new ALSSLProvider();
+				security.ALSSLProviderShouldAcceptPeerCertificatesEvent += (p, local, peer) => true;
+				TcpClient client = new TcpClient("127.0.0.1", BonjourServer.Published(Session.Type)[0].Port);
+				Peer = new ALConnection(client.GetStream(), security, false, "test peer");
+				Peer.ALConnectionNewIncomingStreamEvent += (c, stream) => PeerStreams.Add(stream);
+				Peer.ALConnectionStreamClosingEvent += (c, stream) => PeerClosing.Add(stream);
+				Peer.ALConnectionInterruptedEvent += c => PeerInterrupted.Set();
+				return Peer.StartWithTimeout(false);
+			}
+			
+			public static Pair Connected(string type)
+			{
+				Pair pair = new Pair(type);
+				Assert.True(pair.Connect());
+				Assert.True(pair.Active.WaitOne(Timeout));
+				return pair;
+			}
+		}
+		
+		static ALStream Next(BlockingCollection<ALStream> streams)
+		{
+			ALStream stream;
+			Assert.True(streams.TryTake(out stream, Timeout));
+			return stream;
+		}
+		
+		static void Write(ALStream stream, string text)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			Assert.True(stream.WriteData(ref bytes));
+		}
+		
+		static string Read(ALStream stream, int length)
+		{
+			byte[] bytes = stream.ReadDataOfLength(length);
+			return bytes == null ? null : Encoding.UTF8.GetString(bytes);
+		}
+		
 		[Fact]
 		public void StartServerPublishesTheSessionAndStopWithdrawsIt()
 		{
@@ -62,6 +133,98 @@ namespace AutoLoader.Tests
 		}
 		
 		[Fact]
+		public void ARefusedPeerFailsAndTheNextOneIsAccepted()
+		{
+			Pair pair = new Pair("_job2._tcp");
+			int offers = 0;
+			pair.Accept = () => ++offers > 1;
+			int port = BonjourServer.Published("_job2._tcp")[0].Port;
+			
+			Assert.False(pair.Connect());
+			Assert.False(pair.Active.WaitOne(0));
+			Assert.True(pair.Connect());
+			Assert.True(pair.Active.WaitOne(Timeout));
+			
+			Assert.Equal(ALSSLProvider.SessionCertificate().GetRawCertData(), pair.OfferedToSession);
+			Assert.True(pair.Session.HasEverBeenConnected);
+			Assert.Empty(BonjourServer.Published("_job2._tcp"));
+			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+			pair.Session.Stop();
+		}
+		
+		[Fact]
+		public void StreamsFromEitherSideCarryBytesBothWays()
+		{
+			// The peer writes as soon as it has started, as a peer that doesn't see the session's
+			// events does
+			Pair pair = new Pair("_job3._tcp");
+			Assert.True(pair.Connect());
+			string large = new string('x', 70000) + "end";
+			ALStream fromPeer = pair.Peer.NewStreamWithName("from peer");
+			Write(fromPeer, large);
+			Write(fromPeer, "second");
+			Assert.True(pair.Active.WaitOne(Timeout));
+			ALStream atSession = Next(pair.SessionStreams);
+			Assert.Equal(large + "second", Read(atSession, large.Length + 6));
+			Assert.True(SpinWait.SpinUntil(() => fromPeer.RawBytesWritten == (ulong) (large.Length + 6 + 16), Timeout));
+			Assert.True(SpinWait.SpinUntil(() => atSession.RawBytesRead == (ulong) (large.Length + 6), Timeout));
+			Assert.Equal(16UL, atSession.MuxerOverheadBytes);
+			Write(atSession, "reply");
+			Assert.Equal("reply", Read(fromPeer, 5));
+			
+			ALStream fromSession = pair.Session.NewStreamWithName("from session");
+			Write(fromSession, "hello");
+			ALStream atPeer = Next(pair.PeerStreams);
+			Assert.Equal("hello", Read(atPeer, 5));
+			Write(atPeer, "back");
+			Assert.Equal("back", Read(fromSession, 4));
+			pair.Session.Stop();
+		}
+		
+		[Fact]
+		public void AClosedStreamReachesThePeerAndTheConnectionGoesOn()
+		{
+			Pair pair = Pair.Connected("_job4._tcp");
+			
+			ALStream fromPeer = pair.Peer.NewStreamWithName("closed by the peer");
+			Write(fromPeer, "last");
+			pair.Peer.CloseStream(fromPeer);
+			ALStream atSession = Next(pair.SessionStreams);
+			Assert.Same(atSession, Next(pair.SessionClosing));
+			Assert.Equal("last", Read(atSession, 4));
+			Assert.Null(atSession.ReadDataOfLength(1));
+			
+			ALStream fromSession = pair.Session.NewStreamWithName("closed by the session");
+			Write(fromSession, "x");
+			ALStream atPeer = Next(pair.PeerStreams);
+			pair.Session.CloseStream(fromSession);
+			Assert.Same(atPeer, Next(pair.PeerClosing));
+			
+			ALStream next = pair.Peer.NewStreamWithName("after");
+			Write(next, "still on");
+			Assert.Equal("still on", Read(Next(pair.SessionStreams), 8));
+			Assert.False(pair.SessionInterrupted.WaitOne(0));
+			Assert.False(pair.PeerInterrupted.WaitOne(0));
+			Assert.Equal(0, pair.SessionClosing.Count + pair.PeerClosing.Count);
+			pair.Session.Stop();
+		}
+		
+		[Fact]
+		public void EitherSideGoingAwayInterruptsTheOther()
+		{
+			Pair destroyed = Pair.Connected("_job6a._tcp");
+			destroyed.Peer.Destroy();
+			Assert.True(destroyed.SessionInterrupted.WaitOne(Timeout));
+			Assert.Empty(destroyed.SessionClosing);
+			destroyed.Session.Stop();
+			
+			Pair stopped = Pair.Connected("_job6b._tcp");
+			stopped.Session.Stop();
+			Assert.True(stopped.PeerInterrupted.WaitOne(Timeout));
+			Assert.False(stopped.SessionInterrupted.WaitOne(0));
+		}
+		
+		[Fact]
 		public void TheSessionCertificateIsOneSelfSignedRsaCertificateWithItsKey()
 		{
 			X509Certificate2 certificate = (X509Certificate2) ALSSLProvider.SessionCertificate();
@@ -73,5 +236,6 @@ namespace AutoLoader.Tests
 			byte[] signature = certificate.GetRSAPrivateKey().SignData(data, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
 			Assert.True(certificate.GetRSAPublicKey().VerifyData(data, signature, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
 		}
+
 	}
 }
