@@ -312,9 +312,9 @@ namespace AutoLoader
 				if (flagValue == 1)
 				{
 					__SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_workaround_enabled = true;
-					return;
 				}
-				// If the key exists (set to 0), we let this fall through to the cert size computation
+				// Either way we fall through: the stores are copied for the workaround to hold out,
+				// and the cert size computation may enable it too
 			}
 			catch
 			{
@@ -419,7 +419,7 @@ namespace AutoLoader
 					// move machine certs to holding
 					
 					X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.LocalMachine);
-					store.Open(OpenFlags.MaxAllowed);
+					store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed); // Mono opens a store read-only without ReadWrite
 					
 					// this is kind of a hack, but we are assuming that AuthRoot contains
 					// only what was enumerated before
@@ -446,7 +446,7 @@ namespace AutoLoader
 						// move user certs to holding
 						
 						X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.CurrentUser);
-						store.Open(OpenFlags.MaxAllowed);
+						store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 						
 						// this is kind of a hack, but we are assuming that AuthRoot contains
 						// only what was enumerated before
@@ -503,7 +503,7 @@ namespace AutoLoader
 						// restore machine certs from holding
 						
 						X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.LocalMachine);
-						store.Open(OpenFlags.MaxAllowed);
+						store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 						
 						foreach (X509Certificate2 cert in sMachineCerts)
 						{
@@ -527,7 +527,7 @@ namespace AutoLoader
 							// restore user certs from holding
 							
 							X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.CurrentUser);
-							store.Open(OpenFlags.MaxAllowed);
+							store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
 							
 							foreach (X509Certificate2 cert in sJustUserCerts)
 							{

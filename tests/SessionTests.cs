@@ -7,6 +7,13 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using AutoLoader;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using SMBonjour;
 using Xunit;
 
@@ -16,9 +23,61 @@ using Xunit;
 
 namespace AutoLoader.Tests
 {
-	public class SessionTests
+	// The user's trusted roots, made large before the first handshake of the run checks them, so
+	// every server handshake holds them out until a session ends the workaround.
+	public class LargeTrustedRoots : IDisposable
+	{
+		public List<X509Certificate2> Roots = new List<X509Certificate2>();
+		
+		public LargeTrustedRoots()
+		{
+			RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
+			generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+			AsymmetricCipherKeyPair key = generator.GenerateKeyPair();
+			X509Name name = new X509Name(string.Join(",", Enumerable.Repeat("OU=" + new string('r', 60), 10)));
+			X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.CurrentUser);
+			store.Open(OpenFlags.ReadWrite);
+			for (int i = 1; i <= 30; i++) {
+				X509V3CertificateGenerator root = new X509V3CertificateGenerator();
+				root.SetSerialNumber(BigInteger.ValueOf(i));
+				root.SetIssuerDN(name);
+				root.SetSubjectDN(name);
+				root.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+				root.SetNotAfter(DateTime.UtcNow.AddDays(1));
+				root.SetPublicKey(key.Public);
+				Roots.Add(new X509Certificate2(root.Generate(new Asn1SignatureFactory("SHA256WITHRSA", key.Private)).GetEncoded()));
+				store.Add(Roots[i - 1]);
+			}
+			store.Close();
+		}
+		
+		public int InStore()
+		{
+			X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.CurrentUser);
+			store.Open(OpenFlags.ReadOnly);
+			int count = Roots.Count(root => store.Certificates.Contains(root));
+			store.Close();
+			return count;
+		}
+		
+		public void Dispose()
+		{
+			X509Store store = new X509Store(StoreName.AuthRoot, StoreLocation.CurrentUser);
+			store.Open(OpenFlags.ReadWrite);
+			Roots.ForEach(root => store.Remove(root));
+			store.Close();
+		}
+	}
+	
+	public class SessionTests : IClassFixture<LargeTrustedRoots>
 	{
 		const int Timeout = 10000;
+		LargeTrustedRoots _roots;
+		
+		public SessionTests(LargeTrustedRoots roots)
+		{
+			_roots = roots;
+		}
 		
 		// A session and its peer, a client ALConnection over TCP on loopback, with every event
 		// of both recorded.
@@ -237,5 +296,25 @@ namespace AutoLoader.Tests
 			Assert.True(certificate.GetRSAPublicKey().VerifyData(data, signature, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
 		}
 
+		
+		[Fact]
+		public void LargeTrustedRootsAreHeldOutDuringAHandshakeUntilTheWorkaroundEnds()
+		{
+			int inStoreDuringHandshake = -1;
+			Pair pair = new Pair("_job9a._tcp");
+			pair.Accept = () => (inStoreDuringHandshake = _roots.InStore()) >= 0;
+			Assert.True(pair.Connect());
+			Assert.True(pair.Active.WaitOne(Timeout));
+			Assert.Equal(0, inStoreDuringHandshake);
+			Assert.Equal(30, _roots.InStore());
+			
+			pair.Session._JoinOnBigSSLV3BufferReversion();
+			Pair next = new Pair("_job9b._tcp");
+			next.Accept = () => (inStoreDuringHandshake = _roots.InStore()) >= 0;
+			Assert.True(next.Connect());
+			Assert.Equal(30, inStoreDuringHandshake);
+			pair.Session.Stop();
+			next.Session.Stop();
+		}
 	}
 }
