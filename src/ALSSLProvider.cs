@@ -35,7 +35,7 @@ namespace AutoLoader
 			// Locks
 
 			EventWaitHandle
-				authorizationLock = new EventWaitHandle (false, EventResetMode.AutoReset, "ALSSLProviderAuthorizationLock"),
+				authorizationLock = new EventWaitHandle (false, EventResetMode.AutoReset),
 				certPurgatoryLock = new EventWaitHandle (false, EventResetMode.AutoReset, "CROverflowWorkaroundLockInstance");
 
 			// Flags
@@ -67,7 +67,6 @@ namespace AutoLoader
 			catch (Exception e)
 			{
 				SMLogging.Log("Exception in ValidateRemoteCertificate: {0}", e);
-				authorizationLock.Set ();
 				
 				return false;
 			}
@@ -151,9 +150,8 @@ namespace AutoLoader
 		{
 			SslStream sslStream = new SslStream(stream, true, ValidateRemoteCertificate);
 			
-			// The client shows the session certificate too. It waits on its own handshake, since the
-			// named authorizationLock is shared with any server-role provider in this process, and
-			// holds no roots out: the certificate request that the workaround shrinks is the server's.
+			// The client shows the session certificate too. It waits on its own handshake, and holds
+			// no roots out: the certificate request that the workaround shrinks is the server's.
 			
 			if (role == ALSecurityRole.ALSecurityRoleClient)
 				return _InitializeSecurityAsClient(sslStream);
@@ -167,7 +165,16 @@ namespace AutoLoader
 			__SSL_OP_MICROSOFT_BIG_SSLV3_BUFFER_enable();
 
 			authorizationOK = false;
-			sslStream.BeginAuthenticateAsServer (SessionCertificate(), true, SslProtocols.Ssl3, false, ClientAuthorized, sslStream);
+			try
+			{
+				sslStream.BeginAuthenticateAsServer (SessionCertificate(), true, SslProtocols.Tls12, false, ClientAuthorized, sslStream);
+			}
+			catch (Exception e)
+			{
+				// The handshake failed to start: fall through to the revert, as after a failure
+				SMLogging.Log("*** Exception starting the handshake:\n\n{0}", e);
+				authorizationLock.Set ();
+			}
 			
 	    	SMLogging.Log("Handshaking");
 
@@ -200,7 +207,7 @@ namespace AutoLoader
 		{
 			try
 			{
-				sslStream.AuthenticateAsClient ("", new X509CertificateCollection (new X509Certificate[] {SessionCertificate()}), SslProtocols.Ssl3, false);
+				sslStream.AuthenticateAsClient ("", new X509CertificateCollection (new X509Certificate[] {SessionCertificate()}), SslProtocols.Tls12, false);
 				currentStream = sslStream;
 			}
 			catch (Exception e)
@@ -308,6 +315,7 @@ namespace AutoLoader
 								LocalMachine.OpenSubKey("Software\\Apple Inc.\\Migration Assistant");
 				// If this returns, it's set to 1
 				object regResult = installerKey.GetValue("SSLOverflowWorkaroundEnabled");
+				installerKey.Close();
 				int flagValue = (int)regResult;
 				if (flagValue == 1)
 				{

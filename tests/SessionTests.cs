@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -17,8 +19,8 @@ using Org.BouncyCastle.X509;
 using SMBonjour;
 using Xunit;
 
-// ALSSLProvider's and the muxer's wait handles are named, so every instance in one process
-// shares them: the tests run one at a time.
+// The big SSLv3 buffer workaround's wait handles are named and its flags static, so every
+// provider in one process shares them: the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AutoLoader.Tests
@@ -85,6 +87,7 @@ namespace AutoLoader.Tests
 		{
 			public ALSession Session;
 			public ALConnection Peer;
+			public ALSSLProvider PeerSecurity;
 			public Func<bool> Accept = () => true;
 			public byte[] OfferedToSession;
 			public ManualResetEvent Active = new ManualResetEvent(false);
@@ -112,10 +115,10 @@ namespace AutoLoader.Tests
 			
 			public bool Connect()
 			{
-				ALSSLProvider security = new ALSSLProvider();
-				security.ALSSLProviderShouldAcceptPeerCertificatesEvent += (p, local, peer) => true;
+				PeerSecurity = new ALSSLProvider();
+				PeerSecurity.ALSSLProviderShouldAcceptPeerCertificatesEvent += (p, local, peer) => true;
 				TcpClient client = new TcpClient("127.0.0.1", BonjourServer.Published(Session.Type)[0].Port);
-				Peer = new ALConnection(client.GetStream(), security, false, "test peer");
+				Peer = new ALConnection(client.GetStream(), PeerSecurity, false, "test peer");
 				Peer.ALConnectionNewIncomingStreamEvent += (c, stream) => PeerStreams.Add(stream);
 				Peer.ALConnectionStreamClosingEvent += (c, stream) => PeerClosing.Add(stream);
 				Peer.ALConnectionInterruptedEvent += c => PeerInterrupted.Set();
@@ -189,6 +192,10 @@ namespace AutoLoader.Tests
 			Assert.Empty(BonjourServer.Published("_job1._tcp"));
 			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", service.Port));
 			Assert.False(interrupted.WaitOne(1000));
+			
+			Assert.True(session.StartServer());
+			Assert.Single(BonjourServer.Published("_job1._tcp"));
+			session.Stop();
 		}
 		
 		[Fact]
@@ -199,6 +206,16 @@ namespace AutoLoader.Tests
 			pair.Accept = () => ++offers > 1;
 			int port = BonjourServer.Published("_job2._tcp")[0].Port;
 			
+			// A peer that shows no certificate is refused too
+			using (TcpClient client = new TcpClient("127.0.0.1", port))
+			using (SslStream tls = new SslStream(client.GetStream(), false, (s, certificate, chain, errors) => true)) {
+				try {
+					tls.AuthenticateAsClient("", null, SslProtocols.Tls12, false);
+					tls.Read(new byte[4], 0, 4);
+				} catch (Exception) {
+					// The session ends the handshake
+				}
+			}
 			Assert.False(pair.Connect());
 			Assert.False(pair.Active.WaitOne(0));
 			Assert.True(pair.Connect());
@@ -276,6 +293,14 @@ namespace AutoLoader.Tests
 			Assert.True(destroyed.SessionInterrupted.WaitOne(Timeout));
 			Assert.Empty(destroyed.SessionClosing);
 			destroyed.Session.Stop();
+			
+			// A peer that ends its TLS cleanly: the session reads the end of the stream, and is
+			// interrupted before the peer's next ping, 3 s after it started, fails and closes it
+			Pair shutDown = Pair.Connected("_job6c._tcp");
+			((SslStream) shutDown.PeerSecurity._Stream()).ShutdownAsync().Wait();
+			Assert.True(shutDown.SessionInterrupted.WaitOne(1000));
+			shutDown.Peer.Destroy();
+			shutDown.Session.Stop();
 			
 			Pair stopped = Pair.Connected("_job6b._tcp");
 			stopped.Session.Stop();
