@@ -154,7 +154,10 @@ namespace AutoLoader
 						Thread.Sleep(3000);
 					} else {
 						SMLogging.Log("tickle failed!");
-						Destroy();
+						// Unless Destroy closed it, the link is gone: tell the observers, once
+						if (_controlStream != null) {
+							connection_ALStreamMuxerInterruptedEvent(_muxer);
+						}
 						break;
 					}
 				} catch  {
@@ -171,7 +174,7 @@ namespace AutoLoader
 			do {
 				// The loop stops on a read failure or on any value that isn't a ping. Each ping
 				// received refreshes _lastTickle.
-				tickleBytes = _controlStream.ReadDataOfLength(4);
+				tickleBytes = ((ALStream) theObject).ReadDataOfLength(4);
 				if (tickleBytes == null) {
 					break;
 				}

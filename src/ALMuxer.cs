@@ -80,8 +80,7 @@ namespace AutoLoader
 
         // Ruled for MUTUAL EXCLUSION (duplex lock) on the underlying I/O medium
         private EventWaitHandle _underlyingMediumLock = new EventWaitHandle( false,
-                                                                             EventResetMode.AutoReset,
-                                                                             "_underlyingMediumLock" );
+                                                                             EventResetMode.AutoReset );
 
         // Class variables
         private ISecurityProvider _securityProvider;

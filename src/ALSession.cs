@@ -130,6 +130,7 @@ namespace AutoLoader
                     localListener = new TcpListener(IPAddress.Any, port);
 					localListener.Start();
 				} catch {
+					localListener.Stop();
 					localListener = null;
 					continue;
 				}
